@@ -1,0 +1,19 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace ZalleVel
+{
+    /// <summary>
+    /// The serializer matches the JSON keys given in Name, so the field names can change freely.
+    /// </summary>
+    [DataContract]
+    internal class VersionResponse
+    {
+        [DataMember(Name = "version")] public string Version;
+        [DataMember(Name = "fileName")] public string FileName;
+        [DataMember(Name = "fileSize")] public long FileSize;
+        [DataMember(Name = "releaseNotes")] public string ReleaseNotes;
+        [DataMember(Name = "minAutocad")] public string MinAutocad;
+        [DataMember(Name = "bundleSize")] public long BundleSize;
+    }
+}
