@@ -86,7 +86,8 @@ namespace ZalleVel
                             try
                             {
                                 Document doc = Application.DocumentManager.MdiActiveDocument;
-                                if (doc != null)
+                                // The loop tests the flag before its sleep, so one more post can follow a written line.
+                                if (doc != null && !_echoSent)
                                 {
                                     doc.Editor.WriteMessage(line);
                                     _echoSent = true;

@@ -261,10 +261,15 @@ namespace ZalleVel
 
         internal static VersionResponse FetchProgramVersionSync(int timeoutMs, out string errOut)
         {
+            return FetchSync<VersionResponse>("/plugin/version", timeoutMs, out errOut);
+        }
+
+        internal static T FetchSync<T>(string path, int timeoutMs, out string errOut) where T : class
+        {
             errOut = null;
             try
             {
-                var t = ElrinoHttp.GetJsonAsync<VersionResponse>("/plugin/version");
+                var t = ElrinoHttp.GetJsonAsync<T>(path);
                 if (!t.Wait(timeoutMs))
                 {
                     errOut = "网络超时";
@@ -318,7 +323,7 @@ namespace ZalleVel
         }
 
         /// <summary>流式下载到 dest，进度 0..100（path 为服务端相对路径或 http(s) 绝对 URL）。返回最终路径。</summary>
-        static async Task<string> DownloadAsync(string path, string dest, Action<string> log, Action<int, string> progress)
+        internal static async Task<string> DownloadAsync(string path, string dest, Action<string> log, Action<int, string> progress)
         {
             string url = path.StartsWith("http") ? path : ElrinoHttp.ServerUrl + path;
             using (var resp = await ElrinoHttp.DownloadClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))

@@ -16,4 +16,11 @@ namespace ZalleVel
         [DataMember(Name = "minAutocad")] public string MinAutocad;
         [DataMember(Name = "bundleSize")] public long BundleSize;
     }
+
+    /// <summary>GET /payload/version 的回应。</summary>
+    [DataContract]
+    internal class PayloadVersionResponse
+    {
+        [DataMember(Name = "version")] public string Version;
+    }
 }
