@@ -12,6 +12,7 @@ namespace ZalleVel
     public static class PayloadLoader
     {
         private static volatile bool _loaded;
+        private static readonly string[] LispExtensions = { ".lsp", ".fas", ".vlx" };
 
         internal static string PayloadDir
         {
@@ -44,7 +45,7 @@ namespace ZalleVel
                 Document doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
                 string[] files = Directory.GetFiles(PayloadDir)
-                    .Where(f => new[] { ".lsp", ".fas", ".vlx" }.Contains(Path.GetExtension(f).ToLowerInvariant()))
+                    .Where(f => LispExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
                     .OrderBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase)
                     .ToArray();
                 foreach (string f in files)

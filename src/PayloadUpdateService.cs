@@ -12,8 +12,8 @@ namespace ZalleVel
     /// </summary>
     public static class PayloadUpdateService
     {
-        /// <summary>没有总包层时视为出厂版本（与 UpdateService.CheckLatestAlert 一致）。</summary>
-        private const string FactoryVersion = "1.5.0";
+        /// <summary>没有总包层时视为出厂版本。</summary>
+        internal const string FactoryVersion = "1.5.0";
 
         internal static PayloadVersionResponse FetchPayloadVersionSync(int timeoutMs, out string errOut)
         {

@@ -311,7 +311,7 @@ namespace ZalleVel
                 return "检查更新失败：服务端响应异常（程序通道）。";
             }
 
-            string curP = PayloadLoader.CurrentPayloadVersion ?? "1.5.0";
+            string curP = PayloadLoader.CurrentPayloadVersion ?? PayloadUpdateService.FactoryVersion;
             bool payloadNewer = curP == null || CompareVersions(payloadVr.Version, curP) > 0;
             bool progNewer = CompareVersions(vr.Version, InstalledVersion) > 0;
             if (payloadNewer || progNewer)
