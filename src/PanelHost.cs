@@ -417,6 +417,7 @@ namespace ZalleVel
                         return;
                     }
                     _dragging = true;
+                    _suppressClick = true;
                     // Capture keeps MouseMove arriving at this button while the pointer is over
                     // other buttons or outside the panel.
                     b.Capture = true;
@@ -473,7 +474,6 @@ namespace ZalleVel
                 if (_dragging && e.Button == MouseButtons.Left)
                 {
                     _dragging = false;
-                    _suppressClick = true;
                     // The order is saved only when the left button ends a real drag; a plain click
                     // saves nothing.
                     PersistFlowOrder();

@@ -168,14 +168,25 @@ namespace ZalleVel.Tests
             Show("\"1Q,2Q,3Q\"");
             Button[] b = Buttons();
             FlowLayoutPanel flow = Find<FlowLayoutPanel>();
-            Raise(b[0], "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
-            Cursor.Position = flow.PointToScreen(new Point(10, b[2].Bottom - 2));
-            Raise(b[0], "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 5, 60, 0));
-            Raise(b[0], "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 60, 0));
+            string drag = HostFixture.Capture(() =>
+            {
+                Raise(b[0], "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                Cursor.Position = flow.PointToScreen(new Point(10, b[2].Bottom - 2));
+                Raise(b[0], "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 5, 60, 0));
+                // A button raises Click from its OnMouseUp, before the MouseUp handlers run.
+                b[0].PerformClick();
+                Raise(b[0], "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 60, 0));
+            });
+            Assert.DoesNotContain("queued:", drag);
             Assert.Equal(new[] { "2Q", "3Q", "1Q" }, File.ReadAllLines(ItemsFile));
             Assert.Equal(new[] { "2Q", "3Q", "1Q" }, Buttons().Select(x => (string)x.Tag).ToArray());
-            // The click that ends a drag runs nothing.
-            Assert.DoesNotContain("queued:", HostFixture.Capture(() => b[0].PerformClick()));
+            // The next plain click runs its command at once.
+            string click = HostFixture.Capture(() =>
+            {
+                Raise(b[1], "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                b[1].PerformClick();
+            });
+            Assert.Contains("queued: ^C^C(AB:RunCommand \"2Q\") \n", click);
         }
     }
 }
