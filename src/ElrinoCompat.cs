@@ -51,9 +51,14 @@ namespace ZalleVel
         {
             var tcs = new TaskCompletionSource<bool>();
             // The period is Infinite, so the timer fires once. SetResult throws if the task is
-            // already complete, and that exception is swallowed.
-            new System.Threading.Timer(_ => { try { tcs.SetResult(true); } catch { } },
-                null, milliseconds, System.Threading.Timeout.Infinite);
+            // already complete, and that exception is swallowed. The callback holds the timer, so
+            // it is not collected before it fires; timer is still null only if it fires at once.
+            System.Threading.Timer timer = null;
+            timer = new System.Threading.Timer(_ =>
+            {
+                try { tcs.SetResult(true); } catch { }
+                if (timer != null) timer.Dispose();
+            }, null, milliseconds, System.Threading.Timeout.Infinite);
             return tcs.Task;
         }
 
@@ -475,7 +480,7 @@ namespace ZalleVel
             }
 
             Type t = o.GetType();
-            if (t.IsPrimitive || t.IsEnum)
+            if (t.IsPrimitive || t.IsEnum || o is decimal)
             {
                 sb.Append(Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture));
                 return;

@@ -306,6 +306,7 @@ namespace ZalleVel
                 {
                     Control c = _flow.Controls[0];
                     _flow.Controls.RemoveAt(0);
+                    if (c.ContextMenuStrip != null) c.ContextMenuStrip.Dispose();
                     c.Dispose();
                 }
 

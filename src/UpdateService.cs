@@ -466,7 +466,7 @@ namespace ZalleVel
             sb.Append("rd /S /Q \"%WORK%\" >nul 2>&1\r\n");
             sb.Append("exit /b 0\r\n");
             sb.Append(":giveup\r\n");
-            sb.Append(">\"%LOG%\" echo [FAIL] copy did not complete.\r\n");
+            sb.Append(">>\"%LOG%\" echo [FAIL] copy did not complete.\r\n");
             sb.Append(">>\"%LOG%\" echo SRC : %SRC%\r\n");
             sb.Append(">>\"%LOG%\" echo ROOT: %ROOT%\r\n");
             sb.Append(">\"%STATUS%\" echo FAIL %NEWVER%\r\n");
