@@ -14,8 +14,6 @@ namespace ZalleVel
     /// </summary>
     public static class LispBridge
     {
-        private static ResultBuffer Args(ResultBuffer a) { return a; }
-
         /// <summary>
         /// Returns the pinned fingerprint while one is pinned, otherwise the probed one, so it can
         /// differ from MachineIdentity.Fresh.
@@ -30,8 +28,8 @@ namespace ZalleVel
         [LispFunction("ABN:Level")]
         public static int Level(ResultBuffer args)
         {
-            LicenseInfo fx = LicenseService.CurrentLicense;
-            return (fx == null) ? -1 : fx.PermissionLevel;
+            LicenseInfo lic = LicenseService.CurrentLicense;
+            return (lic == null) ? -1 : lic.PermissionLevel;
         }
 
         /// <summary>剩余天数：0 = 今天到期；没有到期日时返回 nil。</summary>
@@ -55,19 +53,19 @@ namespace ZalleVel
         [LispFunction("ABN:Status")]
         public static string Status(ResultBuffer args)
         {
-            LicenseInfo fx = LicenseService.CurrentLicense;
-            if (fx == null) return "未激活";
-            if (fx.Type == "offline")
+            LicenseInfo lic = LicenseService.CurrentLicense;
+            if (lic == null) return "未激活";
+            if (lic.Type == "offline")
             {
                 int? d0 = LicenseService.DaysLeft;
                 // A missing day count is shown as expired here, unlike the online branch below,
                 // where it means permanent.
-                return "已激活 L" + fx.PermissionLevel.ToString() + "（离线授权，" + ((d0.HasValue && d0.Value >= 0) ? ("剩余 " + d0.Value.ToString() + " 天") : "已到期") + "）";
+                return "已激活 L" + lic.PermissionLevel.ToString() + "（离线授权，" + ((d0.HasValue && d0.Value >= 0) ? ("剩余 " + d0.Value.ToString() + " 天") : "已到期") + "）";
             }
             int? dLeft = LicenseService.DaysLeft;
             // An online licence without a day count is shown as permanent.
             string tail = dLeft.HasValue ? ("，剩余 " + dLeft.Value.ToString() + " 天") : "，永久";
-            return "已激活 L" + fx.PermissionLevel.ToString() + "（" + fx.Code + tail + "）";
+            return "已激活 L" + lic.PermissionLevel.ToString() + "（" + lic.Code + tail + "）";
         }
 
         /// <summary>授权到期日（yyyyMMdd）。</summary>
@@ -119,10 +117,9 @@ namespace ZalleVel
         public static string OfflineActivate(ResultBuffer args)
         {
             // Unlike Activate, this takes the first non-nil argument wherever it sits.
-            ResultBuffer rb = Args(args);
-            if (rb == null) return "缺少离线授权码参数。";
+            if (args == null) return "缺少离线授权码参数。";
             string c = null;
-            foreach (TypedValue tv in rb) { if (tv.Value != null) { c = Convert.ToString(tv.Value); break; } }
+            foreach (TypedValue tv in args) { if (tv.Value != null) { c = Convert.ToString(tv.Value); break; } }
             if (string.IsNullOrWhiteSpace(c)) return "缺少离线授权码参数。";
             try { return LicenseService.ActivateOffline(c.Trim()); }
             catch (Exception ex) { return "离线激活失败：" + ex.Message; }
@@ -132,13 +129,13 @@ namespace ZalleVel
         [LispFunction("ABN:OfflineStatus")]
         public static object OfflineStatus(ResultBuffer args)
         {
-            LicenseInfo fx = LicenseService.CurrentLicense;
-            if (fx == null || fx.Type != "offline") return null;
+            LicenseInfo lic = LicenseService.CurrentLicense;
+            if (lic == null || lic.Type != "offline") return null;
             int? d = LicenseService.DaysLeft;
             string t = d.HasValue
-                ? ((d.Value >= 0) ? ("剩余 " + d.Value.ToString() + " 天") : ("已于 " + fx.ExpiresAt.Substring(0, 10) + " 到期"))
-                : ("至 " + fx.ExpiresAt);
-            return "离线授权 L" + fx.PermissionLevel.ToString() + "（" + t + "）";
+                ? ((d.Value >= 0) ? ("剩余 " + d.Value.ToString() + " 天") : ("已于 " + lic.ExpiresAt.Substring(0, 10) + " 到期"))
+                : ("至 " + lic.ExpiresAt);
+            return "离线授权 L" + lic.PermissionLevel.ToString() + "（" + t + "）";
         }
 
         [LispFunction("ABN:Deactivate")]
