@@ -440,19 +440,18 @@ namespace ZalleVel
                     }
                 }
 
-                FlowLayoutPanel fp = _flow;
-                Point cli = fp.PointToClient(Cursor.Position);
+                Point cli = _flow.PointToClient(Cursor.Position);
                 // The AutoScrollPosition getter returns negative offsets and the setter takes
                 // positive ones, hence the negation. Within 18 px of the top or bottom edge the
                 // panel scrolls by 24 px.
-                int autoY = -fp.AutoScrollPosition.Y;
+                int autoY = -_flow.AutoScrollPosition.Y;
                 if (cli.Y < 18 && autoY > 0)
                 {
-                    fp.AutoScrollPosition = new Point(0, autoY - 24);
+                    _flow.AutoScrollPosition = new Point(0, autoY - 24);
                 }
-                else if (cli.Y > fp.ClientSize.Height - 18)
+                else if (cli.Y > _flow.ClientSize.Height - 18)
                 {
-                    fp.AutoScrollPosition = new Point(0, autoY + 24);
+                    _flow.AutoScrollPosition = new Point(0, autoY + 24);
                 }
             };
             b.MouseUp += delegate(object s, MouseEventArgs e)
@@ -524,9 +523,8 @@ namespace ZalleVel
                 return -1;
             }
             int idx = 0;
-            foreach (object ctrlObj in _flow.Controls)
+            foreach (Control c in _flow.Controls)
             {
-                Control c = (Control)ctrlObj;
                 Rectangle r = c.Bounds;
                 if (cp.Y <= r.Top + r.Height / 2)
                 {
@@ -545,9 +543,8 @@ namespace ZalleVel
         private void PersistFlowOrder()
         {
             var order = new List<string>();
-            foreach (object ctrlObj in _flow.Controls)
+            foreach (Control c in _flow.Controls)
             {
-                Control c = (Control)ctrlObj;
                 string cmd = c.Tag as string;
                 if (!string.IsNullOrEmpty(cmd))
                 {
@@ -582,14 +579,7 @@ namespace ZalleVel
             int w = ButtonWidth();
             foreach (Control c in _flow.Controls)
             {
-                if (c is Button)
-                {
-                    c.Width = w;
-                }
-                else
-                {
-                    c.Width = w;
-                }
+                c.Width = w;
             }
         }
 
