@@ -167,11 +167,11 @@ namespace ZalleVel
                 int expected;
                 if (!int.TryParse(headStr.Substring(4), out expected) || expected < 0 || expected > 8192) return null;
                 // With "LEN=10\n", the newline is at p=10, so the IV starts at 10+1+10=21.
-                int iv_off = p + 1 + expected;
+                int ivOffset = p + 1 + expected;
                 // At least one byte must follow the IV.
-                if (iv_off + 16 >= all.Length) return null;
-                byte[] body = new byte[all.Length - iv_off];
-                Buffer.BlockCopy(all, iv_off, body, 0, body.Length);
+                if (ivOffset + 16 >= all.Length) return null;
+                byte[] body = new byte[all.Length - ivOffset];
+                Buffer.BlockCopy(all, ivOffset, body, 0, body.Length);
                 using (Aes aes = Aes.Create())
                 {
                     aes.Key = Key;

@@ -358,10 +358,9 @@ namespace ZalleVel
             }
             catch { }
             if (string.IsNullOrEmpty(body)) return false;
-            string t = body;
-            for (int i = 0; i < t.Length; i++)
+            for (int i = 0; i < body.Length; i++)
             {
-                char c = t[i];
+                char c = body[i];
                 if (char.IsWhiteSpace(c)) continue;
                 // Only the first non-whitespace char decides. A whitespace-only body counts as
                 // non-JSON.
